@@ -43,6 +43,12 @@ namespace NSSMOInterface
 
         private int m_iConnectTimeout;
 
+        public CSBCInterfaceRef(DestinationInfo destinationInfo, int iConnectTimeout)
+        {
+            this.m_destinationInfo = destinationInfo;
+            this.m_iConnectTimeout = iConnectTimeout;
+        }
+
         private void ReleaseResources()
         {
         }
