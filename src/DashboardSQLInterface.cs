@@ -252,6 +252,7 @@ namespace NSSMOInterface
                             objSourceConnection.Close();
                     }
                 }
+                objSqlBulkCopy.Close();
             }
         }
         /// <summary>

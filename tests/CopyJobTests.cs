@@ -1,4 +1,6 @@
+using System.Data.SqlClient;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Threading;
 using Xunit;
 
@@ -43,6 +45,11 @@ namespace NSSMOInterface.Tests
                 objThread.Join();
             }
             Assert.Equal(StandInFixture.m_strRows, this.m_objStandIn.Rows(strTable));
+
+            // With the pools cleared, a connection still open to the stand-in is one that the
+            // copy left held.
+            SqlConnection.ClearAllPools();
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), objConnection => this.m_objStandIn.m_strServerName == "127.0.0.1," + objConnection.RemoteEndPoint.Port && TcpState.Established == objConnection.State);
         }
 
         [Fact]
