@@ -264,23 +264,19 @@ namespace NSSMOInterface
             SqlConnectionStringBuilder objSqlConnectionStringBuilder;
             SqlConnection objConnection;
             SqlCommand objCommand;
-            DestinationInfo objDestinationInfo;            
-            int rows;
-            DestinationInfo destinationInfo = this.m_destinationInfo;
             // Only the database name is bracketed, with any ']' doubled, and the table name and
             // source query are appended as given. The query therefore has to be a SELECT the
             // target server can run itself, naming the source by its full path, because this
             // command never connects to the source server.
-            string insertQuery = "INSERT INTO [" + destinationInfo.m_strDBName.Replace("]", "]]") + "]." + destinationInfo.m_strTableName + "\r\n" + sourceInfo.m_strQuery;
+            string insertQuery = "INSERT INTO [" + this.m_destinationInfo.m_strDBName.Replace("]", "]]") + "]." + this.m_destinationInfo.m_strTableName + "\r\n" + sourceInfo.m_strQuery;
 
             objSqlConnectionStringBuilder = new SqlConnectionStringBuilder();
             objSqlConnectionStringBuilder.ConnectTimeout = this.m_iConnectTimeout;
             objSqlConnectionStringBuilder.DataSource = this.m_destinationInfo.m_strServerName;
             objSqlConnectionStringBuilder.IntegratedSecurity = this.m_destinationInfo.m_bWinAuth;
-            objDestinationInfo = this.m_destinationInfo;
-            if (!objDestinationInfo.m_bWinAuth)
+            if (!this.m_destinationInfo.m_bWinAuth)
             {
-                objSqlConnectionStringBuilder.UserID = objDestinationInfo.m_strLoginName;
+                objSqlConnectionStringBuilder.UserID = this.m_destinationInfo.m_strLoginName;
                 objSqlConnectionStringBuilder.Password = this.m_destinationInfo.m_strLoginPwd;
             }
             objSqlConnectionStringBuilder.InitialCatalog = this.m_destinationInfo.m_strDBName;
@@ -300,7 +296,7 @@ namespace NSSMOInterface
                     objCommand = objConnection.CreateCommand();
                     objCommand.CommandText = insertQuery;
                     objCommand.CommandTimeout = 0;
-                    rows = objCommand.ExecuteNonQuery();
+                    objCommand.ExecuteNonQuery();
                 }
                 catch (Exception)
                 {
