@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace NSSMOInterface
@@ -339,11 +338,9 @@ namespace NSSMOInterface
             }
         }
         /// <summary>
-        /// The MarshalAs attribute only affects how the flag crosses to native code. Releasing
-        /// resources happens only when called from Dispose(), never from a finalizer.
+        /// Releasing resources happens only when called from Dispose(), never from a finalizer.
         /// </summary>
-        protected virtual void Dispose(
-        [MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
